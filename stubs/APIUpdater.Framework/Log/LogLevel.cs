@@ -1,0 +1,13 @@
+/*
+ * Stand-in for the APIUpdater.Framework library: log levels, least severe first.
+ */
+namespace APIUpdater.Framework.Log
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}
