@@ -25,6 +25,9 @@ using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Log;
 using APIUpdater.Framework.Util;
 using CommandLine;
+using CustomAttribute = Mono.Cecil.CustomAttribute;
+using AssemblyDefinition = Mono.Cecil.AssemblyDefinition;
+using MetadataKind = System.Reflection.Metadata.MetadataKind;
 
 namespace AssemblyUpdater.Application
 {
@@ -213,7 +216,7 @@ namespace AssemblyUpdater.Application
         /// matched as a substring, or an ObsoleteAttribute whose message contains the upgradable
         /// marker.
         /// </summary>
-        static bool IsUpgradable(MetadataReader reader, CustomAttribute entry)
+        static bool IsUpgradable(MetadataReader reader, System.Reflection.Metadata.CustomAttribute entry)
         {
             var fullName = entry.FullTypeName(reader);
             var name = entry.Constructor.Name(reader);
