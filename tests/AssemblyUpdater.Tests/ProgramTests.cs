@@ -16,7 +16,7 @@ namespace AssemblyUpdater.Tests
 {
     public class ProgramTests
     {
-        const string ApiV1 = "namespace Old.Ns { public class Widget { public int OldName() => 1; } }";
+        const string ApiV1 = "namespace Old.Ns { public class Widget { public int OldName() => 1; public int Count => 10; } }";
 
         const string MovedFrom = "namespace UnityEngine.Scripting.APIUpdating { public class MovedFromAttribute : System.Attribute { public MovedFromAttribute(string ns) { } } }";
 
@@ -28,6 +28,8 @@ namespace New.Ns
     {
         [System.Obsolete(""(UnityUpgradable) -> NewName"")] public int OldName() => 1;
         public int NewName() => 2;
+        [System.Obsolete(""(UnityUpgradable) -> Size"")] public int Count => 10;
+        public int Size => 20;
         [System.Obsolete(""(UnityUpgradable) -> Gone"")] public int Stale() => 3;
     }
 }";
@@ -38,7 +40,7 @@ namespace New.Ns
             .Select(path => MetadataReference.CreateFromFile(path))
             .ToArray();
 
-        const string OldClient = "public static class Client { public static int Call() => new Old.Ns.Widget().OldName(); }";
+        const string OldClient = "public static class Client { public static int Call() => new Old.Ns.Widget().OldName() + new Old.Ns.Widget().Count; }";
 
         readonly string dir = Directory.CreateTempSubdirectory("updater-tests").FullName;
 
@@ -124,7 +126,7 @@ namespace New.Ns
             var result = Update(client, engine, output);
             Assert.Equal(11, result.Code);
             Assert.Contains("Member renamed: New.Ns.Widget.OldName -> NewName", result.Output);
-            Assert.Equal(2, CallClient(output));
+            Assert.Equal(22, CallClient(output));
             Assert.Equal(9, Update(output, engine, output).Code);
         }
 
