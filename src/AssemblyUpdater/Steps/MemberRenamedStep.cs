@@ -22,13 +22,12 @@ namespace AssemblyUpdater.Steps
             {
                 var typeName = member.DeclaringType.GetElementType().FullName;
                 var accessor = member.Name.StartsWith("get_") || member.Name.StartsWith("set_") ? member.Name.Substring(0, 4) : "";
-                if (rules.TryGetValue((typeName, member.Name), out var newName))
+                if (!rules.TryGetValue((typeName, member.Name), out var newName))
                 {
-                }
-                else if (accessor.Length > 0 && rules.TryGetValue((typeName, member.Name.Substring(4)), out newName))
+                    if (accessor.Length == 0 || !rules.TryGetValue((typeName, member.Name.Substring(4)), out newName))
+                        continue;
                     newName = accessor + newName;
-                else
-                    continue;
+                }
 
                 var type = member.DeclaringType.Resolve();
                 if (type == null || !type.Methods.Any(m => m.Name == newName) && !type.Fields.Any(f => f.Name == newName))
