@@ -117,8 +117,7 @@ namespace New.Ns
         public void UpdateRewritesMovedAndRenamedReferences(bool inPlace)
         {
             var engine = Engine();
-            Compile("Api.dll", ApiV2);
-            var client = Compile("Client.dll", OldClient, inPlace, Compile("v1/Api.dll", ApiV1));
+            var client = OldClientWithApiV2(inPlace);
             var output = inPlace ? client : Path.Combine(dir, "Out.dll");
             if (!inPlace)
                 File.WriteAllBytes(output, new byte[0]);
@@ -151,13 +150,19 @@ namespace New.Ns
         [InlineData(false)]
         public void UpdateFailsWithoutOutputOrEngine(bool outputExists)
         {
-            Compile("Api.dll", ApiV2);
-            var client = Compile("Client.dll", OldClient, false, Compile("v1/Api.dll", ApiV1));
+            var client = OldClientWithApiV2(false);
             var output = Path.Combine(dir, "Out.dll");
             if (outputExists)
                 File.WriteAllBytes(output, new byte[0]);
 
             Assert.Equal(131, Update(client, outputExists ? dir : Engine(), output).Code);
+        }
+
+        // A client built against API v1, beside the v2 Api.dll that publishes its updates.
+        string OldClientWithApiV2(bool withPdb)
+        {
+            Compile("Api.dll", ApiV2);
+            return Compile("Client.dll", OldClient, withPdb, Compile("v1/Api.dll", ApiV1));
         }
 
         string Engine()
