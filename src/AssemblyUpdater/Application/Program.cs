@@ -314,7 +314,7 @@ namespace AssemblyUpdater.Application
                     return true;
 
                 // Do not apply any updates for assemblies which aren't potential candidates for updating
-                // (only reference too new or too old api) or don't reference something with upgradECE rules specified
+                // (only reference too new or too old api) or don't reference something with upgrade rules specified
                 var usageState = context.Assembly.IsPotentialCandidateForUpdating(apiVersion, configProviders);
 
                 if (usageState == AssemblyObsoleteAPIUsageState.PotentialCandidateForUpdating)
