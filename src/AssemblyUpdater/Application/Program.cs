@@ -103,11 +103,11 @@ namespace AssemblyUpdater.Application
         {
             // The same list serves twice: it selects the configuration here and is hashed into the
             // compatibility attribute before writing.
-            IList<string> updatingAssemblyName =
+            IList<string> configProviderPaths =
                 context.Assembly.ReferencedAssembliesWithUpdatedAPIs(
                     config.ConfigurationProviders);
             context.Configuration =
-                ConfigurationProviderFrom(updatingAssemblyName);
+                ConfigurationProviderFrom(configProviderPaths);
 
             var pipeline = new AssemblyUpdaterPipeline();
             pipeline.Run(context);
@@ -126,7 +126,7 @@ namespace AssemblyUpdater.Application
                 // The attribute is added after the pipeline has run, so pipeline steps never see
                 // the new marker.
                 AddAPICompatibilityVersionAttribute(context, config.APIVersion,
-                    updatingAssemblyName);
+                    configProviderPaths);
                 var parameters = new WriterParameters
                 {
                     WriteSymbols = config.Assembly.HasRelatedDebugSymbolsFile()
