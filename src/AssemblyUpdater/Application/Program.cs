@@ -260,12 +260,12 @@ namespace AssemblyUpdater.Application
                     && ctor.Parameters[1].ParameterType.GetElementType() == engine.MainModule.TypeSystem.String);
                 // Importing the constructor lets the target module reference it independently of
                 // the engine assembly being read here.
-                var createdType = new CustomAttribute(context.Assembly.MainModule.ImportReference(customAttributeCtor));
+                var compatibilityAttribute = new CustomAttribute(context.Assembly.MainModule.ImportReference(customAttributeCtor));
                 var hashesFor = configProviderPaths.HashesFor();
                 // Constructor arguments: the API version string first, then a string array holding
                 // one hash per configuration provider path.
-                createdType.ConstructorArguments.Add(new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String, apiVersion));
-                createdType.ConstructorArguments.Add(new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String.MakeArrayType(), hashesFor.Select(item => new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String, item)).ToArray()));
+                compatibilityAttribute.ConstructorArguments.Add(new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String, apiVersion));
+                compatibilityAttribute.ConstructorArguments.Add(new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String.MakeArrayType(), hashesFor.Select(item => new CustomAttributeArgument(context.Assembly.MainModule.TypeSystem.String, item)).ToArray()));
 
                 // Matches by simple type name, so an attribute of this name in any namespace is
                 // replaced; ToArray snapshots the matches so the collection is not modified while
@@ -279,7 +279,7 @@ namespace AssemblyUpdater.Application
 
                 // After this step the assembly carries exactly one compatibility attribute, the
                 // one just built.
-                context.Assembly.CustomAttributes.Add(createdType);
+                context.Assembly.CustomAttributes.Add(compatibilityAttribute);
             }
         }
 
